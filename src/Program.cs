@@ -1,0 +1,163 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Web.Script.Serialization;
+
+namespace VELVEREN.CodeSigningUtility
+{
+    public class Program
+    {
+        private const string CODE_SIGN_CMD = "sign /v /debug /fd SHA512 /f \"{0}\" /p {1} /td SHA512 {2}";
+        private const int MAX_COMMAND_LENGTH = 30000;
+        private static List<Regex> _regexPatterns = new List<Regex>();
+        private const string DOT_EXE = "\\.exe";
+        private const string DOT_DLL = "\\.dll";
+
+        private static int Main(string[] args)
+        {
+            try
+            {
+                CodeSigningParams param = new CodeSigningParams(args);
+                switch (param.Command.ToLower())
+                {
+                    case "certgen":
+                        Program.ProcessCertGen(param);
+                        break;
+                    case "sign":
+                        Program.ProcessSign(param);
+                        break;
+                }
+            }
+            catch (Exception ex)
+            {
+                if (ex is AggregateException aggregateException)
+                {
+                    foreach (Exception innerException in aggregateException.InnerExceptions)
+                        Console.WriteLine((object)innerException);
+                }
+                Exception exception;
+                do
+                {
+                    Console.WriteLine("\n******\n" + (object)ex);
+                    exception = ex.InnerException;
+                    ex = exception;
+                }
+                while (exception != null);
+                Console.WriteLine(CodeSigningParams.Usage);
+                Console.WriteLine("Commands: \ncertgen\t- Generates new code signing certificates and exports them to the current directory\nsign\t- Signs dlls recursively based on the provided execution directory");
+                return 1;
+            }
+            return 0;
+        }
+
+        private static void ProcessCertGen(CodeSigningParams param)
+        {
+            X509Certificate2[] tuple = CertificateUtility.GenerateCertificates();
+            X509Certificate2 x509Certificate2_1 = tuple[0];
+            X509Certificate2 x509Certificate2_2 = tuple[1];
+            string currentDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = param.Directory;
+            x509Certificate2_1.WritePrivateToFile(param.CertPassword, "ca_cert.pfx");
+            x509Certificate2_1.WritePublicToFile("ca_cert.cer");
+            x509Certificate2_2.WritePrivateToFile(param.CertPassword, "signing_cert.pfx");
+            x509Certificate2_2.WritePublicToFile("signing_cert.cer");
+            Environment.CurrentDirectory = currentDirectory;
+        }
+
+        private static bool IsPEFile(string file) => file.EndsWith(".dll", StringComparison.InvariantCultureIgnoreCase) || file.EndsWith(".exe", StringComparison.InvariantCultureIgnoreCase);
+
+        static Program()
+        {
+            string json = ConfigurationManager.AppSettings.Get("AwAssemblyPatterns");
+            ((IEnumerable<string>)new JavaScriptSerializer().Deserialize<string[]>(json)).ToList<string>().ForEach((Action<string>)(s => Program.AddRegex(s)));
+        }
+
+        private static void AddRegex(string regex)
+        {
+            Program._regexPatterns.Add(new Regex(regex + "\\.dll", RegexOptions.IgnoreCase | RegexOptions.Compiled));
+            Program._regexPatterns.Add(new Regex(regex + "\\.exe", RegexOptions.IgnoreCase | RegexOptions.Compiled));
+        }
+
+        private static string QuoteArgument(string value)
+        {
+            if (string.IsNullOrEmpty(value))
+                return value;
+            string escaped = Regex.Replace(value, "(\\\\*)\"", "$1$1\\\"");
+            escaped = Regex.Replace(escaped, "(\\\\+)$", "$1$1");
+            return "\"" + escaped + "\"";
+        }
+
+        private static void ProcessSign(CodeSigningParams param)
+        {
+            string currentDirectory = Environment.CurrentDirectory;
+            Environment.CurrentDirectory = param.Directory;
+            Stopwatch sw = new Stopwatch();
+            sw.Start();
+            List<string> awFiles = new List<string>();
+            List<string> tpFiles = new List<string>();
+            ((IEnumerable<string>)Directory.EnumerateFiles("./", "*", SearchOption.AllDirectories))
+                .Where<string>((Func<string, bool>)(file => Program.IsPEFile(file)))
+                .ToList<string>().ForEach((Action<string>)(file =>
+            {
+                file = file.Replace('\\', '/');
+                string fName = Path.GetFileName(file);
+                if (Program._regexPatterns.Any<Regex>((Func<Regex, bool>)(pattern => pattern.IsMatch(fName))))
+                {
+                    awFiles.Add(file);
+                }
+                else
+                    tpFiles.Add(file);
+            }));
+            List<List<string>> tpFileArgs = Program.GetChunkedFileArgs(tpFiles, param.ThreadCount);
+            Task task3 = Task.Run((Action)(() => Parallel.ForEach<List<string>>((IEnumerable<List<string>>)tpFileArgs, (Action<List<string>>)(arg =>
+            {
+                foreach (string file in arg)
+                {
+                    string arguments = string.Format("sign /v /debug /fd SHA512 /f \"{0}\" /p {1} /td SHA512 {2}", (object)param.CertLocation.Replace('\\', '/'), (object)Program.QuoteArgument(param.CertPassword), (object)file);
+                    if (!SignUtility.RunCmd(SignUtility.SignToolPath, arguments))
+                        throw new CodeSigningException("Sign tool returned non success status code");
+                }
+            }))));
+            Task.WaitAll(new Task[1] { task3 });
+            sw.Stop();
+            Console.WriteLine("Files Signed: {0}\nThreads: {1}\nTime: {2}s", (object)tpFiles.Count, (object)param.ThreadCount, (object)TimeSpan.FromMilliseconds((double)sw.ElapsedMilliseconds).TotalSeconds);
+            Environment.CurrentDirectory = currentDirectory;
+        }
+
+        private static List<List<string>> GetChunkedFileArgs(List<string> files, int nChunk)
+        {
+            StringBuilder sb = new StringBuilder();
+            int numPerChunk = Math.Max(1, files.Count / nChunk);
+            string filePathPortionFormat = " \"{0}\"";
+            List<List<string>> chunks = new List<List<string>>();
+            int filesIndex = 0;
+            while (filesIndex < files.Count)
+            {
+                List<string> chunk = new List<string>();
+                for (int index = 0; index < numPerChunk && filesIndex < files.Count; ++index)
+                {
+                    string portion = string.Format(filePathPortionFormat, (object)files[filesIndex++]);
+                    if (portion.Length + sb.Length + SignUtility.SignToolPath.Length + "sign /v /debug /fd SHA512 /f \"{0}\" /p {1} /td SHA512 {2}".Length > 30000)
+                    {
+                        chunk.Add(sb.ToString());
+                        sb.Clear();
+                    }
+                    sb.Append(portion);
+                }
+                string lastFilePath = sb.ToString();
+                if (!string.IsNullOrWhiteSpace(lastFilePath))
+                    chunk.Add(lastFilePath);
+                chunks.Add(chunk);
+                sb.Clear();
+            }
+            return chunks;
+        }
+    }
+}
