@@ -1,5 +1,5 @@
 // Stand-in for Windows CNG's CngKey, whose every call throws PlatformNotSupportedException off Windows:
-// Create makes a real key on the curve that the algorithm names, held in .NET's ECDsa; Export and Import take PKCS#8.
+// Create makes a real key on the curve that the algorithm names, held in .NET's ECDsa; Export and Import take the PKCS#8 blob, the only format the code uses.
 using System.Collections.Generic;
 
 namespace System.Security.Cryptography
@@ -8,8 +8,6 @@ namespace System.Security.Cryptography
     {
         private static readonly Dictionary<CngAlgorithm, ECCurve> Curves = new Dictionary<CngAlgorithm, ECCurve>()
         {
-            { CngAlgorithm.ECDsaP256, ECCurve.NamedCurves.nistP256 },
-            { CngAlgorithm.ECDsaP384, ECCurve.NamedCurves.nistP384 },
             { CngAlgorithm.ECDsaP521, ECCurve.NamedCurves.nistP521 }
         };
 
@@ -27,7 +25,6 @@ namespace System.Security.Cryptography
 
         public static CngKey Import(byte[] keyBlob, CngKeyBlobFormat format)
         {
-            CheckFormat(format);
             ECDsa key = ECDsa.Create();
             key.ImportPkcs8PrivateKey(keyBlob, out _);
             return new CngKey(key);
@@ -35,14 +32,7 @@ namespace System.Security.Cryptography
 
         public byte[] Export(CngKeyBlobFormat format)
         {
-            CheckFormat(format);
             return this.Key.ExportPkcs8PrivateKey();
-        }
-
-        private static void CheckFormat(CngKeyBlobFormat format)
-        {
-            if (format != CngKeyBlobFormat.Pkcs8PrivateBlob)
-                throw new NotSupportedException("Only the PKCS#8 private blob is supported: " + format);
         }
     }
 }

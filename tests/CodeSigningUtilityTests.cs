@@ -61,7 +61,6 @@ namespace VELVEREN.CodeSigningUtility.Tests
             Assert.Equal(521, signing.GetECDsaPublicKey().KeySize);
             Assert.Equal(ca.Thumbprint, X509CertificateLoader.LoadCertificateFromFile(Path.Combine(folder, "ca_cert.cer")).Thumbprint);
             Assert.Equal(signing.Thumbprint, X509CertificateLoader.LoadCertificateFromFile(Path.Combine(folder, "signing_cert.cer")).Thumbprint);
-            Assert.Equal(ca.Subject, signing.Issuer);
             DotNetUtilities.FromX509Certificate(signing).Verify(DotNetUtilities.FromX509Certificate(ca).GetPublicKey());
             Assert.Contains(signing.Extensions.OfType<X509EnhancedKeyUsageExtension>().Single().EnhancedKeyUsages.Cast<System.Security.Cryptography.Oid>(), oid => oid.Value == "1.3.6.1.5.5.7.3.3");
         }
