@@ -33,6 +33,8 @@ namespace VELVEREN.CodeSigningUtility
                     case "sign":
                         Program.ProcessSign(param);
                         break;
+                    default:
+                        throw new ArgumentException("Invalid Parameters Specified");
                 }
             }
             catch (Exception ex)
@@ -115,6 +117,18 @@ namespace VELVEREN.CodeSigningUtility
                 else
                     tpFiles.Add(file);
             }));
+            if (param.PublicCertLocation == null)
+                awFiles.Clear();
+            List<List<string>> awFileArgs = Program.GetChunkedFileArgs(awFiles, param.ThreadCount);
+            Task task1 = Task.Run((Action)(() => Parallel.ForEach<List<string>>((IEnumerable<List<string>>)awFileArgs, (Action<List<string>>)(arg =>
+            {
+                foreach (string file in arg)
+                {
+                    string arguments = string.Format("sign /v /debug /fd SHA512 /f \"{0}\" /p {1} /td SHA512 {2}", (object)param.PublicCertLocation.Replace('\\', '/'), (object)Program.QuoteArgument(param.PublicCertPassword), (object)file);
+                    if (!SignUtility.RunCmd(SignUtility.SignToolPath, arguments))
+                        throw new CodeSigningException("Sign tool returned non success status code");
+                }
+            }))));
             List<List<string>> tpFileArgs = Program.GetChunkedFileArgs(tpFiles, param.ThreadCount);
             Task task3 = Task.Run((Action)(() => Parallel.ForEach<List<string>>((IEnumerable<List<string>>)tpFileArgs, (Action<List<string>>)(arg =>
             {
@@ -125,9 +139,9 @@ namespace VELVEREN.CodeSigningUtility
                         throw new CodeSigningException("Sign tool returned non success status code");
                 }
             }))));
-            Task.WaitAll(new Task[1] { task3 });
+            Task.WaitAll(new Task[2] { task1, task3 });
             sw.Stop();
-            Console.WriteLine("Files Signed: {0}\nThreads: {1}\nTime: {2}s", (object)tpFiles.Count, (object)param.ThreadCount, (object)TimeSpan.FromMilliseconds((double)sw.ElapsedMilliseconds).TotalSeconds);
+            Console.WriteLine("Files Signed: {0}\nThreads: {1}\nTime: {2}s", (object)(tpFiles.Count + awFiles.Count), (object)param.ThreadCount, (object)TimeSpan.FromMilliseconds((double)sw.ElapsedMilliseconds).TotalSeconds);
             Environment.CurrentDirectory = currentDirectory;
         }
 

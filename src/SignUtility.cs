@@ -45,6 +45,7 @@ namespace VELVEREN.CodeSigningUtility
             {
                 Console.WriteLine("Wating for the following process to exit...");
                 Console.WriteLine(process.Id);
+                process.Kill(true);
             }
             return successCheck == null ? process.ExitCode == 0 : successCheck();
         }

@@ -6,6 +6,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VELVEREN.CodeSigningUtility.Tests
@@ -69,6 +70,7 @@ namespace VELVEREN.CodeSigningUtility.Tests
         [InlineData]
         [InlineData("certgen", "-sdir")]
         [InlineData("certgen", "-nosuchoption", "x")]
+        [InlineData("nosuchcommand")]
         public void WrongCommandLine_PrintsUsageAndExits1(params string[] args)
         {
             (int code, string output) = RunProgram(args);
@@ -110,6 +112,21 @@ namespace VELVEREN.CodeSigningUtility.Tests
         }
 
         [Fact]
+        public void Sign_WithAPublicCertificate_SignsOwnAssembliesWithIt()
+        {
+            string certs = CertGen(), publicCerts = CertGen(), tree = NewFolder();
+            string own = Path.Combine(tree, "VELVEREN.Sample.dll"), thirdParty = Path.Combine(tree, "one.dll");
+            File.Copy(ProgramDll, own);
+            File.Copy(ProgramDll, thirdParty);
+            (int code, string output) = RunProgram("sign", "-sdir", tree, "-cloc", Path.Combine(certs, "signing_cert.pfx"), "-cpw", Password,
+                "-pcertloc", Path.Combine(publicCerts, "signing_cert.pfx"), "-pcertpw", Password);
+            Assert.True(code == 0, output);
+            Assert.Contains("Files Signed: 2", output);
+            AssertVerifies(own, Path.Combine(publicCerts, "ca_cert.cer"));
+            AssertVerifies(thirdParty, Path.Combine(certs, "ca_cert.cer"));
+        }
+
+        [Fact]
         public void Sign_WithAWrongPassword_Exits1()
         {
             string certs = CertGen();
@@ -144,6 +161,14 @@ namespace VELVEREN.CodeSigningUtility.Tests
                 Environment.CurrentDirectory = current;
                 Environment.SetEnvironmentVariable("HOME", home);
             }
+        }
+
+        [Fact]
+        public void RunCmd_StopsAToolThatOutlivesTheTimeout()
+        {
+            Task<bool> run = Task.Run(() => SignUtility.RunCmd("sh", "-c \"exec >&- 2>&-; sleep 60\"", null, 100));
+            Assert.True(run.Wait(10000));
+            Assert.False(run.Result);
         }
     }
 }
