@@ -124,7 +124,7 @@ namespace VELVEREN.CodeSigningUtility
             {
                 foreach (string file in arg)
                 {
-                    string arguments = string.Format("sign /v /debug /fd SHA512 /f \"{0}\" /p {1} /td SHA512 {2}", (object)param.PublicCertLocation.Replace('\\', '/'), (object)Program.QuoteArgument(param.PublicCertPassword), (object)file);
+                    string arguments = string.Format(Program.CODE_SIGN_CMD, (object)param.PublicCertLocation.Replace('\\', '/'), (object)Program.QuoteArgument(param.PublicCertPassword), (object)file);
                     if (!SignUtility.RunCmd(SignUtility.SignToolPath, arguments))
                         throw new CodeSigningException("Sign tool returned non success status code");
                 }
