@@ -61,15 +61,15 @@ namespace VELVEREN.CodeSigningUtility
 
         private static void ProcessCertGen(CodeSigningParams param)
         {
-            X509Certificate2[] tuple = CertificateUtility.GenerateCertificates();
-            X509Certificate2 x509Certificate2_1 = tuple[0];
-            X509Certificate2 x509Certificate2_2 = tuple[1];
+            X509Certificate2[] certificates = CertificateUtility.GenerateCertificates();
+            X509Certificate2 caCert = certificates[0];
+            X509Certificate2 signingCert = certificates[1];
             string currentDirectory = Environment.CurrentDirectory;
             Environment.CurrentDirectory = param.Directory;
-            x509Certificate2_1.WritePrivateToFile(param.CertPassword, "ca_cert.pfx");
-            x509Certificate2_1.WritePublicToFile("ca_cert.cer");
-            x509Certificate2_2.WritePrivateToFile(param.CertPassword, "signing_cert.pfx");
-            x509Certificate2_2.WritePublicToFile("signing_cert.cer");
+            caCert.WritePrivateToFile(param.CertPassword, "ca_cert.pfx");
+            caCert.WritePublicToFile("ca_cert.cer");
+            signingCert.WritePrivateToFile(param.CertPassword, "signing_cert.pfx");
+            signingCert.WritePublicToFile("signing_cert.cer");
             Environment.CurrentDirectory = currentDirectory;
         }
 
@@ -120,7 +120,7 @@ namespace VELVEREN.CodeSigningUtility
             if (param.PublicCertLocation == null)
                 awFiles.Clear();
             List<List<string>> awFileArgs = Program.GetChunkedFileArgs(awFiles, param.ThreadCount);
-            Task task1 = Task.Run((Action)(() => Parallel.ForEach<List<string>>((IEnumerable<List<string>>)awFileArgs, (Action<List<string>>)(arg =>
+            Task awTask = Task.Run((Action)(() => Parallel.ForEach<List<string>>((IEnumerable<List<string>>)awFileArgs, (Action<List<string>>)(arg =>
             {
                 foreach (string file in arg)
                 {
@@ -130,7 +130,7 @@ namespace VELVEREN.CodeSigningUtility
                 }
             }))));
             List<List<string>> tpFileArgs = Program.GetChunkedFileArgs(tpFiles, param.ThreadCount);
-            Task task3 = Task.Run((Action)(() => Parallel.ForEach<List<string>>((IEnumerable<List<string>>)tpFileArgs, (Action<List<string>>)(arg =>
+            Task tpTask = Task.Run((Action)(() => Parallel.ForEach<List<string>>((IEnumerable<List<string>>)tpFileArgs, (Action<List<string>>)(arg =>
             {
                 foreach (string file in arg)
                 {
@@ -139,7 +139,7 @@ namespace VELVEREN.CodeSigningUtility
                         throw new CodeSigningException("Sign tool returned non success status code");
                 }
             }))));
-            Task.WaitAll(new Task[2] { task1, task3 });
+            Task.WaitAll(new Task[2] { awTask, tpTask });
             sw.Stop();
             Console.WriteLine("Files Signed: {0}\nThreads: {1}\nTime: {2}s", (object)(tpFiles.Count + awFiles.Count), (object)param.ThreadCount, (object)TimeSpan.FromMilliseconds((double)sw.ElapsedMilliseconds).TotalSeconds);
             Environment.CurrentDirectory = currentDirectory;

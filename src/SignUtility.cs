@@ -15,13 +15,13 @@ namespace VELVEREN.CodeSigningUtility
         {
             if (!System.IO.File.Exists("./signer_cert.pfx"))
             {
-                X509Certificate2[] tuple = CertificateUtility.GenerateCertificates();
-                X509Certificate2 x509Certificate2_1 = new X509Certificate2(tuple[0].Export(X509ContentType.Cert));
-                X509Certificate2 x509Certificate2_2 = tuple[1];
+                X509Certificate2[] certificates = CertificateUtility.GenerateCertificates();
+                X509Certificate2 caCert = new X509Certificate2(certificates[0].Export(X509ContentType.Cert));
+                X509Certificate2 signingCert = certificates[1];
                 X509Store x509Store = new X509Store(StoreName.Root, StoreLocation.LocalMachine);
                 x509Store.Open(OpenFlags.ReadWrite);
-                x509Store.Add(x509Certificate2_1);
-                x509Certificate2_2.WritePrivateToFile("<PFX_PASSWORD>", "./signer_cert.pfx");
+                x509Store.Add(caCert);
+                signingCert.WritePrivateToFile("<PFX_PASSWORD>", "./signer_cert.pfx");
                 x509Store.Close();
             }
             string arguments = string.Format("sign /v /fd SHA512 /f \"{0}\" /p {1} /tr http://timestamp.digicert.com /td SHA512 \"{2}\"", (object)"./signer_cert.pfx", (object)"<PFX_PASSWORD>", (object)dllPath);
