@@ -1,5 +1,6 @@
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.X509;
+using Org.BouncyCastle.Asn1.X9;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Operators;
 using Org.BouncyCastle.Math;
@@ -21,7 +22,7 @@ namespace VELVEREN.CodeSigningUtility
             AuthorityKeyIdentifier aki = new AuthorityKeyIdentifier(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(caBCKeyPair.Public), new GeneralNames(new GeneralName(issuerDN)), caSerial);
 
             X509V3CertificateGenerator caGen = new X509V3CertificateGenerator();
-            Asn1SignatureFactory caSignFac = new Asn1SignatureFactory("1.2.840.10045.4.3.4", caBCKeyPair.Private);
+            Asn1SignatureFactory caSignFac = new Asn1SignatureFactory(X9ObjectIdentifiers.ECDsaWithSha512.Id, caBCKeyPair.Private);
             caGen.SetIssuerDN(issuerDN);
             caGen.SetNotBefore(DateTime.Now.AddDays(-1));
             caGen.SetNotAfter(DateTime.Now.AddYears(7));
@@ -32,7 +33,7 @@ namespace VELVEREN.CodeSigningUtility
             caGen.AddExtension(X509Extensions.SubjectKeyIdentifier.Id, false, (Asn1Encodable)ski);
             caGen.AddExtension(X509Extensions.BasicConstraints.Id, true, (Asn1Encodable)new BasicConstraints(true));
             caGen.AddExtension(X509Extensions.AuthorityKeyIdentifier.Id, false, aki);
-            caGen.AddExtension(X509Extensions.KeyUsage.Id, false, (Asn1Encodable)new KeyUsage(196));
+            caGen.AddExtension(X509Extensions.KeyUsage.Id, false, (Asn1Encodable)new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.NonRepudiation | KeyUsage.KeyCertSign));
             caGen.AddExtension(X509Extensions.ExtendedKeyUsage.Id, false, new ExtendedKeyUsage(new KeyPurposeID[2]
               {
         KeyPurposeID.IdKPCodeSigning,
@@ -50,7 +51,7 @@ namespace VELVEREN.CodeSigningUtility
             SubjectKeyIdentifier subKeyIdentifier = new SubjectKeyIdentifier(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(signBCKeyPair.Public));
             signingGen.AddExtension(X509Extensions.SubjectKeyIdentifier.Id, false, (Asn1Encodable)subKeyIdentifier);
             signingGen.AddExtension(X509Extensions.AuthorityKeyIdentifier.Id, false, aki);
-            signingGen.AddExtension(X509Extensions.KeyUsage.Id, false, (Asn1Encodable)new KeyUsage(192));
+            signingGen.AddExtension(X509Extensions.KeyUsage.Id, false, (Asn1Encodable)new KeyUsage(KeyUsage.DigitalSignature | KeyUsage.NonRepudiation));
             signingGen.AddExtension(X509Extensions.ExtendedKeyUsage.Id, false, new ExtendedKeyUsage(new KeyPurposeID[2]
               {
         KeyPurposeID.IdKPCodeSigning,

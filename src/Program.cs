@@ -83,8 +83,8 @@ namespace VELVEREN.CodeSigningUtility
 
         private static void AddRegex(string regex)
         {
-            Program._regexPatterns.Add(new Regex(regex + "\\.dll", RegexOptions.IgnoreCase | RegexOptions.Compiled));
-            Program._regexPatterns.Add(new Regex(regex + "\\.exe", RegexOptions.IgnoreCase | RegexOptions.Compiled));
+            Program._regexPatterns.Add(new Regex(regex + Program.DOT_DLL, RegexOptions.IgnoreCase | RegexOptions.Compiled));
+            Program._regexPatterns.Add(new Regex(regex + Program.DOT_EXE, RegexOptions.IgnoreCase | RegexOptions.Compiled));
         }
 
         private static string QuoteArgument(string value)
@@ -134,7 +134,7 @@ namespace VELVEREN.CodeSigningUtility
             {
                 foreach (string file in arg)
                 {
-                    string arguments = string.Format("sign /v /debug /fd SHA512 /f \"{0}\" /p {1} /td SHA512 {2}", (object)param.CertLocation.Replace('\\', '/'), (object)Program.QuoteArgument(param.CertPassword), (object)file);
+                    string arguments = string.Format(Program.CODE_SIGN_CMD, (object)param.CertLocation.Replace('\\', '/'), (object)Program.QuoteArgument(param.CertPassword), (object)file);
                     if (!SignUtility.RunCmd(SignUtility.SignToolPath, arguments))
                         throw new CodeSigningException("Sign tool returned non success status code");
                 }
@@ -158,7 +158,7 @@ namespace VELVEREN.CodeSigningUtility
                 for (int index = 0; index < numPerChunk && filesIndex < files.Count; ++index)
                 {
                     string portion = string.Format(filePathPortionFormat, (object)files[filesIndex++]);
-                    if (portion.Length + sb.Length + SignUtility.SignToolPath.Length + "sign /v /debug /fd SHA512 /f \"{0}\" /p {1} /td SHA512 {2}".Length > 30000)
+                    if (portion.Length + sb.Length + SignUtility.SignToolPath.Length + Program.CODE_SIGN_CMD.Length > Program.MAX_COMMAND_LENGTH)
                     {
                         chunk.Add(sb.ToString());
                         sb.Clear();
