@@ -24,9 +24,8 @@ namespace VELVEREN.CodeSigningUtility
             parameters.StartTime = DateTime.Now.AddDays(-2);
             parameters.EndTime = DateTime.Now.AddYears(3);
             X509Certificate2 cert = @this.CreateSelfSignedCertificate(parameters);
-            AsymmetricKeyParameter publicKey = DotNetUtilities.FromX509Certificate((System.Security.Cryptography.X509Certificates.X509Certificate)cert).GetPublicKey();
-            Org.BouncyCastle.Crypto.AsymmetricKeyParameter asymmetricKeyParameter = PrivateKeyFactory.CreateKey(derEncoded);
-            return new Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair((Org.BouncyCastle.Crypto.AsymmetricKeyParameter)publicKey, asymmetricKeyParameter);
+            AsymmetricKeyParameter publicKey = DotNetUtilities.FromX509Certificate(cert).GetPublicKey();
+            return new AsymmetricCipherKeyPair(publicKey, PrivateKeyFactory.CreateKey(derEncoded));
         }
 
         public static void WritePrivateToFile(this X509Certificate2 @this, string pw, string file) => @this.WriteCert(X509ContentType.Pfx, pw, file);
@@ -43,7 +42,7 @@ namespace VELVEREN.CodeSigningUtility
             {
         new X509CertificateEntry(@this)
             });
-            pkcs12Store.Save((Stream)memoryStream, "password".ToCharArray(), new SecureRandom());
+            pkcs12Store.Save(memoryStream, "password".ToCharArray(), new SecureRandom());
             return new X509Certificate2(memoryStream.ToArray(), "password", X509KeyStorageFlags.Exportable | X509KeyStorageFlags.PersistKeySet);
         }
     }

@@ -42,16 +42,14 @@ namespace VELVEREN.CodeSigningUtility
                 if (ex is AggregateException aggregateException)
                 {
                     foreach (Exception innerException in aggregateException.InnerExceptions)
-                        Console.WriteLine((object)innerException);
+                        Console.WriteLine(innerException);
                 }
-                Exception exception;
                 do
                 {
-                    Console.WriteLine("\n******\n" + (object)ex);
-                    exception = ex.InnerException;
-                    ex = exception;
+                    Console.WriteLine("\n******\n" + ex);
+                    ex = ex.InnerException;
                 }
-                while (exception != null);
+                while (ex != null);
                 Console.WriteLine(CodeSigningParams.Usage);
                 Console.WriteLine("Commands: \ncertgen\t- Generates new code signing certificates and exports them to the current directory\nsign\t- Signs dlls recursively based on the provided execution directory");
                 return 1;
@@ -78,7 +76,7 @@ namespace VELVEREN.CodeSigningUtility
         static Program()
         {
             string json = ConfigurationManager.AppSettings.Get("AwAssemblyPatterns");
-            ((IEnumerable<string>)new JavaScriptSerializer().Deserialize<string[]>(json)).ToList<string>().ForEach((Action<string>)(s => Program.AddRegex(s)));
+            new JavaScriptSerializer().Deserialize<string[]>(json).ToList().ForEach(s => Program.AddRegex(s));
         }
 
         private static void AddRegex(string regex)
@@ -104,44 +102,44 @@ namespace VELVEREN.CodeSigningUtility
             sw.Start();
             List<string> awFiles = new List<string>();
             List<string> tpFiles = new List<string>();
-            ((IEnumerable<string>)Directory.EnumerateFiles("./", "*", SearchOption.AllDirectories))
-                .Where<string>((Func<string, bool>)(file => Program.IsPEFile(file)))
-                .ToList<string>().ForEach((Action<string>)(file =>
+            Directory.EnumerateFiles("./", "*", SearchOption.AllDirectories)
+                .Where(file => Program.IsPEFile(file))
+                .ToList().ForEach(file =>
             {
                 file = file.Replace('\\', '/');
                 string fName = Path.GetFileName(file);
-                if (Program._regexPatterns.Any<Regex>((Func<Regex, bool>)(pattern => pattern.IsMatch(fName))))
+                if (Program._regexPatterns.Any(pattern => pattern.IsMatch(fName)))
                 {
                     awFiles.Add(file);
                 }
                 else
                     tpFiles.Add(file);
-            }));
+            });
             if (param.PublicCertLocation == null)
                 awFiles.Clear();
             List<List<string>> awFileArgs = Program.GetChunkedFileArgs(awFiles, param.ThreadCount);
-            Task awTask = Task.Run((Action)(() => Parallel.ForEach<List<string>>((IEnumerable<List<string>>)awFileArgs, (Action<List<string>>)(arg =>
+            Task awTask = Task.Run(() => Parallel.ForEach(awFileArgs, arg =>
             {
                 foreach (string file in arg)
                 {
-                    string arguments = string.Format(Program.CODE_SIGN_CMD, (object)param.PublicCertLocation.Replace('\\', '/'), (object)Program.QuoteArgument(param.PublicCertPassword), (object)file);
+                    string arguments = string.Format(Program.CODE_SIGN_CMD, param.PublicCertLocation.Replace('\\', '/'), Program.QuoteArgument(param.PublicCertPassword), file);
                     if (!SignUtility.RunCmd(SignUtility.SignToolPath, arguments))
                         throw new CodeSigningException("Sign tool returned non success status code");
                 }
-            }))));
+            }));
             List<List<string>> tpFileArgs = Program.GetChunkedFileArgs(tpFiles, param.ThreadCount);
-            Task tpTask = Task.Run((Action)(() => Parallel.ForEach<List<string>>((IEnumerable<List<string>>)tpFileArgs, (Action<List<string>>)(arg =>
+            Task tpTask = Task.Run(() => Parallel.ForEach(tpFileArgs, arg =>
             {
                 foreach (string file in arg)
                 {
-                    string arguments = string.Format(Program.CODE_SIGN_CMD, (object)param.CertLocation.Replace('\\', '/'), (object)Program.QuoteArgument(param.CertPassword), (object)file);
+                    string arguments = string.Format(Program.CODE_SIGN_CMD, param.CertLocation.Replace('\\', '/'), Program.QuoteArgument(param.CertPassword), file);
                     if (!SignUtility.RunCmd(SignUtility.SignToolPath, arguments))
                         throw new CodeSigningException("Sign tool returned non success status code");
                 }
-            }))));
+            }));
             Task.WaitAll(new Task[2] { awTask, tpTask });
             sw.Stop();
-            Console.WriteLine("Files Signed: {0}\nThreads: {1}\nTime: {2}s", (object)(tpFiles.Count + awFiles.Count), (object)param.ThreadCount, (object)TimeSpan.FromMilliseconds((double)sw.ElapsedMilliseconds).TotalSeconds);
+            Console.WriteLine("Files Signed: {0}\nThreads: {1}\nTime: {2}s", tpFiles.Count + awFiles.Count, param.ThreadCount, TimeSpan.FromMilliseconds(sw.ElapsedMilliseconds).TotalSeconds);
             Environment.CurrentDirectory = currentDirectory;
         }
 
@@ -157,7 +155,7 @@ namespace VELVEREN.CodeSigningUtility
                 List<string> chunk = new List<string>();
                 for (int index = 0; index < numPerChunk && filesIndex < files.Count; ++index)
                 {
-                    string portion = string.Format(filePathPortionFormat, (object)files[filesIndex++]);
+                    string portion = string.Format(filePathPortionFormat, files[filesIndex++]);
                     if (portion.Length + sb.Length + SignUtility.SignToolPath.Length + Program.CODE_SIGN_CMD.Length > Program.MAX_COMMAND_LENGTH)
                     {
                         chunk.Add(sb.ToString());

@@ -24,7 +24,7 @@ namespace VELVEREN.CodeSigningUtility
                 signingCert.WritePrivateToFile("<PFX_PASSWORD>", "./signer_cert.pfx");
                 x509Store.Close();
             }
-            string arguments = string.Format("sign /v /fd SHA512 /f \"{0}\" /p {1} /tr http://timestamp.digicert.com /td SHA512 \"{2}\"", (object)"./signer_cert.pfx", (object)"<PFX_PASSWORD>", (object)dllPath);
+            string arguments = string.Format("sign /v /fd SHA512 /f \"{0}\" /p {1} /tr http://timestamp.digicert.com /td SHA512 \"{2}\"", "./signer_cert.pfx", "<PFX_PASSWORD>", dllPath);
             return SignUtility.RunCmd(SignUtility.SignToolPath, arguments);
         }
 
