@@ -68,7 +68,7 @@ namespace VELVEREN.CodeSigningUtility
                 throw new ArgumentException("Invalid Parameters Specified");
             this.Command = args[0];
             for (int index = 1; index < args.Length; ++index)
-                this.ParamActions[args[index].TrimStart('-').TrimEnd(Array.Empty<char>()).ToLower()](args[index = index + 1]);
+                this.ParamActions[args[index].TrimStart('-').TrimEnd().ToLower()](args[++index]);
         }
     }
 }
